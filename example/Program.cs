@@ -34,12 +34,15 @@ public static class Host
         return prefab;
     }
 
+    // A preset's lists, indexed by size.
+    public static List<PrefabRef>[] Lists(LevelValuables preset) =>
+        new[] { preset.tiny, preset.small, preset.medium, preset.big, preset.wide, preset.tall, preset.veryTall };
+
     public static LevelValuables Preset(string name, params (ValuableVolume.Type size, string name)[] valuables)
     {
         var preset = new LevelValuables { name = "Valuables - " + name };
-        var lists = new[] { preset.tiny, preset.small, preset.medium, preset.big, preset.wide, preset.tall, preset.veryTall };
         foreach (var (size, valuable) in valuables)
-            lists[(int)size].Add(new PrefabRef { PrefabName = "Valuable " + valuable, ResourcePath = $"Valuables/{name}/Valuable {valuable}", Prefab = Prefab(valuable) });
+            Lists(preset)[(int)size].Add(new PrefabRef { PrefabName = "Valuable " + valuable, ResourcePath = $"Valuables/{name}/Valuable {valuable}", Prefab = Prefab(valuable) });
         return preset;
     }
 
@@ -89,7 +92,7 @@ public static class Host
         var picks = new List<PrefabRef>();
         foreach (var volume in Volumes)
         {
-            var ofSize = level.ValuablePresets.SelectMany(p => new[] { p.tiny, p.small, p.medium, p.big, p.wide, p.tall, p.veryTall }[(int)volume.VolumeType]).ToList();
+            var ofSize = level.ValuablePresets.SelectMany(p => Lists(p)[(int)volume.VolumeType]).ToList();
             var pick = ofSize[UnityEngine.Random.Range(0, ofSize.Count)];
             picks.Add(pick);
             ValuableDirector.SpawnValuable(pick, volume, pick.ResourcePath);

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using REPOLib;
 using REPOLib.Modules;
@@ -147,7 +146,7 @@ public class JobTests : HostTest
     [Fact]
     public void Job9_HealthCheck_ListsGlobalPacksAndNamesPlaceholderValuablesOnce()
     {
-        typeof(Pools).GetField("_healthDone", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        NewSession();
         StartLevel(Host.Wizard);
         Assert.Contains("[global pack] shinyjunkvaluables: 5 valuable(s)", Log);
         Assert.Contains("[global pack] twilightimperiumvaluables: 2 valuable(s)", Log);

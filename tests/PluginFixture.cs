@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
@@ -64,6 +65,10 @@ public abstract class HostTest
 
     protected static string[] Names(IEnumerable<PrefabRef> refs) =>
         refs.Select(r => r.PrefabName.Substring("Valuable ".Length)).OrderBy(n => n).ToArray();
+
+    // Makes the next level the session's first, for the health check.
+    protected static void NewSession() =>
+        typeof(Pools).GetField("_healthDone", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
 
     protected static void StartLevel(Level level)
     {

@@ -136,7 +136,7 @@ public class RuleTests : HostTest
         var box = Ref("Cardboard Box");
         var prefab = box.Prefab;
         box.Prefab = null;
-        typeof(Pools).GetField("_healthDone", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        NewSession();
         try { StartLevel(Host.Wizard); }
         finally { box.Prefab = prefab; }
         Assert.Matches(@"no placeholder-render valuables among \d+ checked \(1 unresolved\)", Log);
