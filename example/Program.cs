@@ -83,20 +83,22 @@ public static class Host
             .Concat(Pack("arcanecuriosvaluables", new[] { "Valuables - Wizard" }, (ValuableVolume.Type.Small, "Rune Stone"), (ValuableVolume.Type.VeryTall, "Obelisk")))
             .ToArray();
 
-    // Starts the level, then fills each volume as the game does: a random valuable of its size
-    // from the level's presets. Returns the game's picks.
-    public static List<PrefabRef> PlayLevel(Level level)
+    public static void StartLevel(Level level)
     {
         LevelGenerator.Instance.Level = level;
         LevelGenerator.Instance.Start();
-        var picks = new List<PrefabRef>();
+    }
+
+    // Starts the level, then fills each volume as the game does: a random valuable of its size
+    // from the level's presets.
+    public static void PlayLevel(Level level)
+    {
+        StartLevel(level);
         foreach (var volume in Volumes)
         {
             var ofSize = level.ValuablePresets.SelectMany(p => Lists(p)[(int)volume.VolumeType]).ToList();
             var pick = ofSize[UnityEngine.Random.Range(0, ofSize.Count)];
-            picks.Add(pick);
             ValuableDirector.SpawnValuable(pick, volume, pick.ResourcePath);
         }
-        return picks;
     }
 }

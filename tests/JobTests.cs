@@ -52,10 +52,10 @@ public class JobTests : HostTest
     [Fact]
     public void Job3_PerSlot_TakesTheLevelsNativeStockOrAGlobalPackItemOfTheSlotsSize()
     {
-        StartLevel(Host.Manor);
+        Host.StartLevel(Host.Manor);
         Assert.Equal("Ring", Spawn(Ref("Bottle Cap"), ValuableVolume.Type.Tiny));
         Assert.Equal(new[] { "Statue" }, Names(Plugin.NativeNow[6]));
-        StartLevel(Host.Wizard);
+        Host.StartLevel(Host.Wizard);
         Assert.Contains(Spawn(Ref("Coat Rack"), ValuableVolume.Type.VeryTall), new[] { "Obelisk", "Statue" });
         Assert.Equal(new[] { "Obelisk", "Statue" }, Names(Plugin.NativeNow[6]));
         Plugin.ModdedChancePerSlot.Value = 1;
@@ -68,7 +68,7 @@ public class JobTests : HostTest
     {
         Plugin.RethemeChance.Value = 1;
         Plugin.ModdedChancePerSlot.Value = 1;
-        StartLevel(Host.Manor);
+        Host.StartLevel(Host.Manor);
         var theme = Plugin.RethemeCategory!;
         Assert.Contains($"THEMED MAP - all valuables from '{theme}'", Log);
         Assert.Contains(theme, Plugin.SprinkleCats);
@@ -83,7 +83,7 @@ public class JobTests : HostTest
     public void Job5_BaseBox_FillsTheLevelsFirstWideSlotOnce()
     {
         Plugin.TIBaseBoxChance.Value = 1;
-        StartLevel(Host.Manor);
+        Host.StartLevel(Host.Manor);
         Assert.Contains("[TI-BOX]", Log);
         Assert.Equal("Ring", Spawn(Ref("Ring"), ValuableVolume.Type.Tiny));
         Assert.Equal("Base Box", Spawn(Ref("Sofa"), ValuableVolume.Type.Wide));
@@ -113,7 +113,7 @@ public class JobTests : HostTest
     {
         Plugin.NextItemPack.Value = "twilightimperiumvaluables";
         Plugin.NextItem.Value = "Base Box";
-        StartLevel(Host.Wizard);
+        Host.StartLevel(Host.Wizard);
         Assert.Contains("next level will contain 'Base Box'", Log);
         Assert.Equal("Base Box", Spawn(Ref("Ring"), ValuableVolume.Type.Tiny));
         Assert.Contains("forced item uses size 4 in first available size 0 slot", Log);
@@ -124,7 +124,7 @@ public class JobTests : HostTest
         var prefab = token.Prefab;
         Plugin.NextItem.Value = "Command Token";
         token.Prefab = null;
-        try { StartLevel(Host.Wizard); }
+        try { Host.StartLevel(Host.Wizard); }
         finally { token.Prefab = prefab; }
         Assert.Contains("selected item 'Command Token' has no spawnable prefab; override cleared.", Log);
         Assert.Equal("None", Plugin.NextItem.Value);
@@ -134,7 +134,7 @@ public class JobTests : HostTest
     public void Job8_ChosenTheme_FillsEverySlotOfTheNextLevelFromThePack()
     {
         Plugin.NextTheme.Value = "Vanilla";
-        StartLevel(Host.Wizard);
+        Host.StartLevel(Host.Wizard);
         Assert.Contains("next level forced to 'Vanilla' loot", Log);
         for (var size = 0; size < 7; size++)
         {
@@ -147,13 +147,13 @@ public class JobTests : HostTest
     public void Job9_HealthCheck_ListsGlobalPacksAndNamesPlaceholderValuablesOnce()
     {
         NewSession();
-        StartLevel(Host.Wizard);
+        Host.StartLevel(Host.Wizard);
         Assert.Contains("[global pack] shinyjunkvaluables: 5 valuable(s)", Log);
         Assert.Contains("[global pack] twilightimperiumvaluables: 2 valuable(s)", Log);
         Assert.Contains("1 valuable(s) render as a PLACEHOLDER box", Log);
         Assert.Contains("[broken-render] 'Valuable Cardboard Box' (shinyjunkvaluables)", Log);
         _host.Log.GetStringBuilder().Clear();
-        StartLevel(Host.Wizard);
+        Host.StartLevel(Host.Wizard);
         Assert.DoesNotContain("HEALTH CHECK", Log);
     }
 }

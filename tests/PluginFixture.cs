@@ -70,12 +70,6 @@ public abstract class HostTest
     protected static void NewSession() =>
         typeof(Pools).GetField("_healthDone", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
 
-    protected static void StartLevel(Level level)
-    {
-        LevelGenerator.Instance.Level = level;
-        LevelGenerator.Instance.Start();
-    }
-
     // The game spawns its pick in a volume of the size; returns what spawned.
     protected static string Spawn(PrefabRef gamePick, ValuableVolume.Type size)
     {

@@ -57,11 +57,11 @@ public class RuleTests : HostTest
         Plugin.NextTheme.Value = "arcanecuriosvaluables";
         Plugin.TIBaseBoxChance.Value = 1;
         Plugin.RethemeChance.Value = 1;
-        StartLevel(Host.Manor);
+        Host.StartLevel(Host.Manor);
         Assert.Equal("Rubber Duck", Spawn(Ref("Sofa"), ValuableVolume.Type.Wide));
         Assert.Equal("Rune Stone", Spawn(Ref("Sofa"), ValuableVolume.Type.Wide));
         Assert.True(Plugin.TIBoxPending);
-        StartLevel(Host.Manor);
+        Host.StartLevel(Host.Manor);
         Assert.True(Plugin.RethemeActive);
         Assert.Equal("Base Box", Spawn(Ref("Sofa"), ValuableVolume.Type.Wide));
     }
@@ -72,7 +72,7 @@ public class RuleTests : HostTest
         Plugin.NextItemPack.Value = "shinyjunkvaluables";
         Plugin.NextItem.Value = "Rubber Duck";
         Plugin.TIBaseBoxChance.Value = 1;
-        StartLevel(Host.Manor);
+        Host.StartLevel(Host.Manor);
         var cap = Ref("Bottle Cap");
         SemiFunc.IsMasterClient = false;
         Assert.Equal("Bottle Cap", Spawn(cap, ValuableVolume.Type.Wide));
@@ -94,7 +94,7 @@ public class RuleTests : HostTest
     public void ChosenThemeFallsBackToSmallerSizesThenLarger()
     {
         Plugin.NextTheme.Value = "arcanecuriosvaluables";
-        StartLevel(Host.Wizard);
+        Host.StartLevel(Host.Wizard);
         Assert.Equal("Rune Stone", Spawn(Ref("Staff"), ValuableVolume.Type.Tall));
         Assert.Equal("Rune Stone", Spawn(Ref("Wand"), ValuableVolume.Type.Tiny));
         Assert.Equal("Obelisk", Spawn(Ref("Statue"), ValuableVolume.Type.VeryTall));
@@ -137,7 +137,7 @@ public class RuleTests : HostTest
         var prefab = box.Prefab;
         box.Prefab = null;
         NewSession();
-        try { StartLevel(Host.Wizard); }
+        try { Host.StartLevel(Host.Wizard); }
         finally { box.Prefab = prefab; }
         Assert.Matches(@"no placeholder-render valuables among \d+ checked \(1 unresolved\)", Log);
     }
