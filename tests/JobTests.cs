@@ -58,6 +58,9 @@ public class JobTests : HostTest
         Host.StartLevel(Host.Wizard);
         Assert.Contains(Spawn(Ref("Coat Rack"), ValuableVolume.Type.VeryTall), new[] { "Obelisk", "Statue" });
         Assert.Equal(new[] { "Obelisk", "Statue" }, Names(Plugin.NativeNow[6]));
+        Host.StartLevel(new Level { ValuablePresets = { Host.Manor.ValuablePresets[0], Host.Manor.ValuablePresets[0] } });
+        Assert.Equal("Ring", Spawn(Ref("Bottle Cap"), ValuableVolume.Type.Tiny));
+        Assert.Equal(new[] { "Statue" }, Names(Plugin.NativeNow[6]));
         Plugin.ModdedChancePerSlot.Value = 1;
         Assert.Equal("Bottle Cap", Spawn(Ref("Ring"), ValuableVolume.Type.Tiny));
         Assert.Equal("Base Box", Spawn(Ref("Painting"), ValuableVolume.Type.Wide));
@@ -83,6 +86,12 @@ public class JobTests : HostTest
     public void Job5_BaseBox_FillsTheLevelsFirstWideSlotOnce()
     {
         Plugin.TIBaseBoxChance.Value = 1;
+        var wide = Host.Manor.ValuablePresets[0].wide;
+        var box = Ref("Base Box");
+        wide.Remove(box);
+        try { Valuables.RegisterInitialValuables(); Host.StartLevel(Host.Manor); }
+        finally { wide.Add(box); Valuables.RegisterInitialValuables(); }
+        Assert.DoesNotContain("[TI-BOX]", Log);
         Host.StartLevel(Host.Manor);
         Assert.Contains("[TI-BOX]", Log);
         Assert.Equal("Ring", Spawn(Ref("Ring"), ValuableVolume.Type.Tiny));

@@ -79,6 +79,8 @@ public class RuleTests : HostTest
         SemiFunc.IsMasterClient = true;
         Plugin.Enabled.Value = false;
         Assert.Equal("Bottle Cap", Spawn(cap, ValuableVolume.Type.Wide));
+        Valuables.RegisterInitialValuables();
+        Assert.DoesNotContain("pools built", Log);
         Plugin.Enabled.Value = true;
         var duck = Ref("Rubber Duck");
         var prefab = duck.Prefab;
