@@ -497,14 +497,14 @@ namespace ValuableRebalance
         internal static PrefabRef TIBaseBox()
         {
             // Index 4 is lv.wide in Lists(), the Wide size OnSpawn checks.
-            const int MediumValuableType = 4;
+            const int WideValuableType = 4;
             if (Plugin.SprinkleBySize.TryGetValue("twilightimperiumvaluables", out var sprinkle)
-                && sprinkle[MediumValuableType].Count > 0)
-                return sprinkle[MediumValuableType][0];
+                && sprinkle[WideValuableType].Count > 0)
+                return sprinkle[WideValuableType][0];
 
             if (Plugin.AllByCategory.TryGetValue("twilightimperiumvaluables", out var all)
-                && all[MediumValuableType].Count > 0)
-                return all[MediumValuableType][0];
+                && all[WideValuableType].Count > 0)
+                return all[WideValuableType][0];
 
             return null;
         }
