@@ -110,7 +110,7 @@ namespace ValuableRebalance
                 // lands in each category or global pool once. The first preset and size
                 // encountered wins.
                 var globalSeen = new HashSet<PrefabRef>(new Plugin.RefComparer());
-                var nativeSeen = new HashSet<PrefabRef>(new Plugin.RefComparer());
+                var categorySeen = new HashSet<PrefabRef>(new Plugin.RefComparer());
 
                 // Every preset still gets its own native pool, even when all of its items went
                 // global, so EnsureNative can find each preset by key.
@@ -132,15 +132,15 @@ namespace ValuableRebalance
 
                             // AllByCategory holds every item exactly once, global or not. Manual
                             // themes and the TI box fallback read from it.
-                            if (nativeSeen.Add(pr))
+                            if (categorySeen.Add(pr))
                             {
-                                string bKey = string.IsNullOrEmpty(cat) ? "Vanilla" : cat;
-                                if (!Plugin.AllByCategory.TryGetValue(bKey, out var boxPools))
+                                string categoryKey = string.IsNullOrEmpty(cat) ? "Vanilla" : cat;
+                                if (!Plugin.AllByCategory.TryGetValue(categoryKey, out var categoryPools))
                                 {
-                                    boxPools = Plugin.NewPools();
-                                    Plugin.AllByCategory[bKey] = boxPools;
+                                    categoryPools = Plugin.NewPools();
+                                    Plugin.AllByCategory[categoryKey] = categoryPools;
                                 }
-                                boxPools[s].Add(pr);
+                                categoryPools[s].Add(pr);
                             }
 
                             // An item is either global sprinkle or native, never both. Global
