@@ -122,7 +122,7 @@ namespace ValuableRebalance
                     var lists = Lists(lv);
                     // The seven sizes line up with Lists() and with the 0..6 VolumeType range
                     // checked in OnSpawn.
-                    for (int s = 0; s < 7; s++)
+                    for (int s = 0; s < lists.Length; s++)
                     {
                         if (lists[s] == null) continue;
                         foreach (var pr in lists[s])
@@ -298,7 +298,7 @@ namespace ValuableRebalance
                     {
                         if (lv == null) continue;
                         if (!Plugin.PresetNativeBySize.TryGetValue(lv, out var pools)) continue;
-                        for (int s = 0; s < 7; s++)
+                        for (int s = 0; s < pools.Length; s++)
                             foreach (var pr in pools[s])
                                 if (pr != null && seen.Add(pr)) native[s].Add(pr);
                     }
@@ -437,7 +437,7 @@ namespace ValuableRebalance
 
             void Scan(List<PrefabRef>[] pools, string tag)
             {
-                for (int s = 0; s < 7; s++)
+                for (int s = 0; s < pools.Length; s++)
                     foreach (var pr in pools[s])
                     {
                         // Refs are shared with the set across both scans. An item in a global pool
