@@ -589,12 +589,11 @@ namespace ValuableRebalance
         private static string LeafName(string path)
         {
             if (string.IsNullOrEmpty(path)) return "";
-            string s = path;
-            int slash = s.LastIndexOfAny(new[] { '/', '\\' });
-            if (slash >= 0) s = s.Substring(slash + 1);
+            int slash = path.LastIndexOfAny(new[] { '/', '\\' });
+            if (slash >= 0) path = path.Substring(slash + 1);
             // 7 is the length of ".prefab".
-            if (s.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase)) s = s.Substring(0, s.Length - 7);
-            return s.Trim().ToLowerInvariant();
+            if (path.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase)) path = path.Substring(0, path.Length - 7);
+            return path.Trim().ToLowerInvariant();
         }
 
         /// <summary>
